@@ -38,6 +38,14 @@ namespace DraviVel
 		}
 
 		/// <summary>
+		/// Create the application folder that the file methods write into
+		/// </summary>
+		static Common()
+		{
+			Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\{8f761a64-bfcd-4ece-bdea-0b0ba5322a03}\\");
+		}
+
+		/// <summary>
 		/// Return incemental version
 		/// </summary>
 		/// <returns></returns>
@@ -72,7 +80,7 @@ namespace DraviVel
 		{
 			if (IPADcommunicator.MainForm.CustomerCode.Length > 0)
 			{
-				WriteToFile("errorLog.txt", LogText);
+				WriteToFile("errorLog.txt", LogText, WriteDateTime, true);
 			}
 		}
 
@@ -198,7 +206,7 @@ namespace DraviVel
 			retstr = secondsSinceEpoch.ToString();
 			if(WithMilliseconds)
 			{
-				retstr = retstr + t.Milliseconds.ToString();
+				retstr = retstr + t.Milliseconds.ToString("000");
 			}
 
 			return retstr;
