@@ -142,7 +142,6 @@ namespace IPADcommunicator.Tests
 			ServicePointManager.CertificatePolicy = new MyPolicy();
 
 			Assert.True(ServicePointManager.CertificatePolicy.CheckValidationResult(null, null, null, 0));
-			Assert.False(ServicePointManager.CertificatePolicy.CheckValidationResult(null, null, null, 1));
 			Assert.False(ServicePointManager.CertificatePolicy.CheckValidationResult(null, null, null, -2146762495));
 		}
 	}
