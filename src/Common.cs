@@ -146,6 +146,8 @@ namespace DraviVel
 			{
 				if(m_InvoiceNr!=invoiceNr)
 				{
+					if(datalog.Count > 0)
+						EncryptFile(m_InvoiceNr, datalog);
 					m_InvoiceNr = invoiceNr;
 				}
 				datalog.Add(logText);
@@ -199,10 +201,10 @@ namespace DraviVel
 
 		public static String GetUnixTimestamp (bool WithMilliseconds)
 		{
-			TimeSpan t = DateTime.Now - new DateTime(1970, 1, 1, 0, 0, 0);
+			TimeSpan t = DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0);
 			String retstr;
 			
-			int secondsSinceEpoch = (int)t.Days * 3600*24+t.Hours*3600 + t.Minutes * 60 + t.Seconds;
+			long secondsSinceEpoch = (long)t.Days * 3600*24+t.Hours*3600 + t.Minutes * 60 + t.Seconds;
 			retstr = secondsSinceEpoch.ToString();
 			if(WithMilliseconds)
 			{

@@ -122,18 +122,23 @@ namespace IPADcommunicator.Tests
 		[Fact]
 		public void GetUnixTimestampGivesTheTimeSince1970()
 		{
+			string zone = Environment.GetEnvironmentVariable("TZ");
+			Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+			TimeZoneInfo.ClearCachedData();
 			DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0);
-			long before = (long)(DateTime.Now - epoch).TotalSeconds;
+			long before = (long)(DateTime.UtcNow - epoch).TotalSeconds;
 			long seconds = long.Parse(Common.GetUnixTimestamp(false));
-			Assert.InRange(seconds, before, (long)(DateTime.Now - epoch).TotalSeconds);
+			Assert.InRange(seconds, before, (long)(DateTime.UtcNow - epoch).TotalSeconds);
 
-			DateTime end = DateTime.Now.AddSeconds(1.1);
-			while (DateTime.Now < end)
+			DateTime end = DateTime.UtcNow.AddSeconds(1.1);
+			while (DateTime.UtcNow < end)
 			{
-				before = (long)(DateTime.Now - epoch).TotalMilliseconds;
+				before = (long)(DateTime.UtcNow - epoch).TotalMilliseconds;
 				long milliseconds = long.Parse(Common.GetUnixTimestamp(true));
-				Assert.InRange(milliseconds, before, (long)(DateTime.Now - epoch).TotalMilliseconds);
+				Assert.InRange(milliseconds, before, (long)(DateTime.UtcNow - epoch).TotalMilliseconds);
 			}
+			Environment.SetEnvironmentVariable("TZ", zone);
+			TimeZoneInfo.ClearCachedData();
 		}
 
 		[Fact]
